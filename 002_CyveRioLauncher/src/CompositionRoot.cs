@@ -37,15 +37,15 @@ internal static class CompositionRoot
 
             viewModel = new MainViewModel(new LauncherServices(
                 Config: config,
-                Version: version,
+                LauncherVersion: version,
                 Updates: new UpdateService(http, config, version),
                 News: new NewsSource(http, config),
                 PatchNotes: new PatchNotesSource(http, config),
                 Status: new StatusSource(http, config),
                 Settings: store,
                 Game: new GameProcess(config.ProductName),
-                Install: new InstallMover(config.ProductName),
-                Updater: new VelopackLauncherUpdater(new LauncherFeed(http, config), log),
+                Mover: new InstallMover(config.ProductName),
+                LauncherUpdater: new VelopackLauncherUpdater(new LauncherFeed(http, config), log),
                 NewsImages: new HttpNewsImageLoader(http, log, config.AuthUrl, new NewsPictureCache(NewsPictureCache.DefaultDirectory, log)),
                 Shell: new AvaloniaShell(window, config.ProductName, log),
                 Timers: new DispatcherTimers(),
@@ -77,7 +77,7 @@ internal static class CompositionRoot
     {
         using Stream stream = typeof(App).Assembly.GetManifestResourceStream("launcher.config.json")
                               ?? throw new InvalidOperationException("launcher.config.json isn't embedded in the launcher.");
-        return LauncherConfigLoader.Load(stream);
+        return LauncherConfigLoader.Load(stream, allowEnvironmentOverrides: true);
     }
 
     /// <summary>

@@ -63,7 +63,7 @@ internal static class Program
         try
         {
             using FileStream stream = File.OpenRead(path);
-            CyveRio.Launcher.Core.LauncherConfig cfg = CyveRio.Launcher.Core.LauncherConfigLoader.Load(stream);
+            CyveRio.Launcher.Core.LauncherConfig cfg = CyveRio.Launcher.Core.LauncherConfigLoader.Load(stream, allowEnvironmentOverrides: false);
             Console.WriteLine($"launcher.config.json is good: CDN {cfg.CdnBaseUrl}, auth {cfg.AuthUrl}, {cfg.PublicKeys.Count} public key(s), product name \"{cfg.ProductName}\".");
             return 0;
         }

@@ -14,7 +14,7 @@ public interface INewsImageLoader
 {
     /// <summary>Fetch, decode, and cache the image at <paramref name="url"/> — or return the cached
     /// one.</summary>
-    public Task<IImage> LoadAsync(Uri url, CancellationToken ct);
+    public Task<IImage?> LoadAsync(Uri url, CancellationToken ct);
 
     /// <summary>Drop every cached image except those at <paramref name="urls"/>.</summary>
     public void Retain(IReadOnlyCollection<Uri> urls);

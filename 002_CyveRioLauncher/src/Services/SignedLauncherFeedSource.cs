@@ -31,7 +31,7 @@ public sealed class SignedLauncherFeedSource : IUpdateSource
                                                         Guid? stagingId = null,
                                                         VelopackAsset? latestLocalRelease = null)
     {
-        var verified = await _feed.GetAsync(channel);
+        var verified = await _feed.GetAsync(channel, CancellationToken.None);
         // Velopack is handed the same verified bytes, not a second fetch that could differ.
         var feed = VelopackAssetFeed.FromJson(Encoding.UTF8.GetString(verified.Json));
 

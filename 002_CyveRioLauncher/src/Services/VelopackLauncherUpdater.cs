@@ -37,6 +37,8 @@ public sealed class VelopackLauncherUpdater : ILauncherUpdater
         _restart = restart ?? ((manager, target) => manager.ApplyUpdatesAndRestart(target));
         try
         {
+            // Velopack's own lines reach the launcher's log through the locator it runs on.
+            (locator ?? VelopackLocator.Current).AddLogger(new LogBridge(log));
             // The feed source is supplied explicitly, so the manager reads only the signed feed.
             _manager = new UpdateManager(new SignedLauncherFeedSource(feed), new UpdateOptions(),
                                          locator);

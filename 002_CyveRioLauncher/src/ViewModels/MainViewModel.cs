@@ -350,7 +350,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (op != _operation || !_applying) return;
         switch (p.Phase)
         {
-            case UpdatePhase.Comparing:
+            case UpdatePhase.Checking:
             case UpdatePhase.Downloading:
                 State = LauncherState.Updating;
                 SetProgress(Texts.Percent(p.BytesDone, p.BytesTotal), $"Downloading {Texts.Bytes(p.BytesDone)} of {Texts.Bytes(p.BytesTotal)}" + (string.IsNullOrEmpty(p.CurrentFile) ? "" : "  ·  " + System.IO.Path.GetFileName(p.CurrentFile)));
@@ -359,17 +359,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 State = LauncherState.Updating;
                 SetProgress(100, p.Message ?? "Installing...");
                 break;
-            case UpdatePhase.WaitingForGame:
+            case UpdatePhase.WaitingForGameToClose:
                 State = LauncherState.WaitingForGame;
                 SetProgress(100, "The update is downloaded. Close " + ProductName + " to install it.");
-                break;
-            case UpdatePhase.Committing:
-                SetProgress(100, "Installing...");
-                break;
-            case UpdatePhase.Restored:
-                // A restore keeps the bar where it was and only turns the line red, since the plan
-                // is still running.
-                if (p.Message is { } note) SetProgress(ProgressPercent, note, true);
                 break;
         }
     }

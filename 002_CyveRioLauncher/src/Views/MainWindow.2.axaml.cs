@@ -12,21 +12,16 @@ namespace CyveRio.Launcher.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the featured news card. All bindings are relative to the card's DataContext, so the
-    /// caller must set it to an item exposing HasPicture, Picture, Date, IsNew, Title, Summary,
-    /// HasSummary and ReadMoreCommand.
+    /// caller must set it to an item exposing HasCover, Cover, DateText, IsNew, Title, Summary,
+    /// HasSummary and OpenCommand.
     /// </summary>
     private Control BuildFeaturedNewsItem()
     {
         var featured = new Border();
         featured.Classes.Add("featured");
-        featured.BindClass("onPicture", new Binding("HasPicture"), null);
+        featured.BindClass("onPicture", new Binding("HasCover"), null);
         // Caps the card at the visible height of the nearest enclosing ScrollViewer. Outside one,
         // the ancestor lookup finds nothing and no cap applies.
         featured.Bind(Border.MaxHeightProperty, new Binding("Viewport.Height")
@@ -44,14 +39,14 @@ public partial class MainWindow : Window
 
         var image = new Image();
         image.Classes.Add("featuredImage");
-        image.Bind(Image.SourceProperty, new Binding("Picture"));
-        image.Bind(Image.IsVisibleProperty, new Binding("HasPicture"));
+        image.Bind(Image.SourceProperty, new Binding("Cover"));
+        image.Bind(Image.IsVisibleProperty, new Binding("HasCover"));
         panel.Children.Add(image);
 
         // The shade is hidden with the picture so text on a plain card is not darkened.
         var shade = new Border();
         shade.Classes.Add("featuredShade");
-        shade.Bind(Border.IsVisibleProperty, new Binding("HasPicture"));
+        shade.Bind(Border.IsVisibleProperty, new Binding("HasCover"));
         panel.Children.Add(shade);
 
         var text = new StackPanel();
@@ -66,7 +61,7 @@ public partial class MainWindow : Window
 
         var date = new CasedText();
         date.Classes.Add("newsDate");
-        date.Bind(CasedText.ValueProperty, new Binding("Date"));
+        date.Bind(CasedText.ValueProperty, new Binding("DateText"));
         header.Children.Add(date);
 
         var newTag = new Border();
@@ -96,7 +91,7 @@ public partial class MainWindow : Window
         // the default button theme applies.
         readMore.Theme = this.FindResource("LinkButton") as ControlTheme;
         readMore.Content = "Read more";
-        readMore.Bind(Button.CommandProperty, new Binding("ReadMoreCommand"));
+        readMore.Bind(Button.CommandProperty, new Binding("OpenCommand"));
         text.Children.Add(readMore);
 
         return featured;

@@ -1,6 +1,7 @@
 using Avalonia;
 using global::Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -14,7 +15,7 @@ namespace CyveRio.Launcher.Views
     {
         /// <summary>
         /// Builds one news entry as a button whose bindings resolve against the row's DataContext,
-        /// so the same control works for any item exposing OpenCommand, Date, IsNew, Title, Summary
+        /// so the same control works for any item exposing OpenCommand, DateText, IsNew, Title, Summary
         /// and HasSummary.
         /// </summary>
         private Control CreateNewsRow()
@@ -39,7 +40,7 @@ namespace CyveRio.Launcher.Views
             var dateText = new CasedText();
             dateText.Classes.Add("newsDate");
             dateText.Classes.Add("rowDate");
-            dateText.Bind(CasedText.ValueProperty, new Binding("Date"));
+            dateText.Bind(CasedText.ValueProperty, new Binding("DateText"));
             grid.Children.Add(dateText);
 
             var newTag = new Border();
@@ -99,7 +100,7 @@ namespace CyveRio.Launcher.Views
 
             var statusLine = new TextBlock();
             statusLine.Classes.Add("statusLine");
-            statusLine.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+            statusLine.Bind(TextBlock.TextProperty, new Binding("Text"));
             row.Children.Add(statusLine);
 
             return row;

@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     {
         var names = new NameScope();
 
-        this.Bind(TitleProperty, new Binding("Title"));
+        this.Bind(TitleProperty, new Binding("WindowTitle"));
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://CyveRio.Launcher/Assets/AppIcon.ico")));
         Width = 960;
         Height = 600;
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         WindowDecorations = WindowDecorations.BorderOnly;
 
         var escape = new KeyBinding { Gesture = KeyGesture.Parse("Escape") };
-        escape.Bind(KeyBinding.CommandProperty, new Binding("DataContext.EscapeCommand") { Source = this });
+        escape.Bind(KeyBinding.CommandProperty, new Binding("DataContext.CloseOverlayCommand") { Source = this });
         KeyBindings.Add(escape);
 
         var root = new Panel();
@@ -105,7 +105,7 @@ public partial class MainWindow : Window
 
         var featuredNews = Named(names, new ContentControl(), "FeaturedNews");
         featuredNews.Bind(ContentControl.ContentProperty, new Binding("FeaturedNews"));
-        featuredNews.ContentTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => BuildFeaturedNews());
+        featuredNews.ContentTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => BuildFeaturedNewsItem());
         newsList.Children.Add(featuredNews);
 
         var earlier = new CasedText { Classes = { "label", "earlier" }, Value = "Earlier" };
@@ -114,7 +114,7 @@ public partial class MainWindow : Window
 
         var olderNews = Named(names, new ItemsControl(), "OlderNews");
         olderNews.Bind(ItemsControl.ItemsSourceProperty, new Binding("OlderNews"));
-        olderNews.ItemTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => BuildOlderNewsItem());
+        olderNews.ItemTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => CreateNewsRow());
         newsList.Children.Add(olderNews);
 
         var sidePanel = new Border { Classes = { "sidePanel" } };
@@ -130,16 +130,16 @@ public partial class MainWindow : Window
 
         var statusList = Named(names, new ItemsControl(), "StatusList");
         statusList.Bind(ItemsControl.ItemsSourceProperty, new Binding("StatusLines"));
-        statusList.ItemTemplate = new FuncDataTemplate<StatusLineViewModel>((_, _) => BuildStatusLine());
+        statusList.ItemTemplate = new FuncDataTemplate<StatusLineViewModel>((_, _) => CreateStatusRow());
         side.Children.Add(statusList);
 
         side.Children.Add(CreateButton("Read patch notes", "SecondaryButton", "ShowPatchNotesCommand", "sideAction"));
         side.Children.Add(new CasedText { Classes = { "label", "spaced" }, Value = "Install folder" });
-        side.Children.Add(CreatePathBox(new TextBlock(), "InstallFolder"));
+        side.Children.Add(CreatePathBox(new TextBlock(), "InstallDirText"));
         side.Children.Add(CreateButton("Change", "LinkButton", "ChangeInstallFolderCommand", "underPath"));
         side.Children.Add(new CasedText { Classes = { "label", "spaced" }, Value = "Version" });
         var version = new TextBlock { Classes = { "value" } };
-        version.Bind(TextBlock.TextProperty, new Binding("Version"));
+        version.Bind(TextBlock.TextProperty, new Binding("VersionText"));
         side.Children.Add(version);
 
         // Footer with progress and play buttons
@@ -155,13 +155,13 @@ public partial class MainWindow : Window
         footerGrid.Children.Add(progress);
 
         var progressText = Named(names, new TextBlock { Classes = { "progressText" } }, "ProgressText");
-        progressText.BindClass("error", new Binding("HasError"), null);
+        progressText.BindClass("error", new Binding("ProgressIsError"), null);
         progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
         progress.Children.Add(progressText);
 
         var progressBar = new ProgressBar { Minimum = 0, Maximum = 100 };
-        progressBar.Bind(RangeBase.ValueProperty, new Binding("Progress"));
-        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
+        progressBar.Bind(RangeBase.ValueProperty, new Binding("ProgressPercent"));
+        progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsProgressIndeterminate"));
         progress.Children.Add(progressBar);
 
         var secondaryPlay = Named(names, CreateButton("Play", "SecondaryButton", "PlayCommand", "secondaryPlay"), "SecondaryPlayButton");
@@ -172,13 +172,13 @@ public partial class MainWindow : Window
         var mainButton = Named(names, new Button { Classes = { "bigButton" }, Theme = FindTheme("MainButton") }, "MainButton");
         Grid.SetColumn(mainButton, 2);
         mainButton.Bind(ContentControl.ContentProperty, new Binding("MainButtonText"));
-        mainButton.Bind(Button.CommandProperty, new Binding("MainCommand"));
+        mainButton.Bind(Button.CommandProperty, new Binding("MainActionCommand"));
         footerGrid.Children.Add(mainButton);
 
         // First start dialog
         var firstStart = new StackPanel();
         var firstStartTitle = new CasedText { Classes = { "dialogTitle" } };
-        firstStartTitle.Bind(CasedText.ValueProperty, new Binding("FirstStartTitle"));
+        firstStartTitle.Bind(CasedText.ValueProperty, new Binding("InstallTitle"));
         firstStart.Children.Add(firstStartTitle);
         firstStart.Children.Add(new TextBlock
         {
@@ -195,12 +195,12 @@ public partial class MainWindow : Window
         firstStart.Children.Add(folderRow);
 
         var firstStartButtons = new StackPanel { Classes = { "dialogButtons", "afterFields" } };
-        firstStartButtons.Children.Add(CreateButton("Install", "MainButton", "InstallCommand"));
+        firstStartButtons.Children.Add(CreateButton("Install", "MainButton", "ConfirmFirstStartCommand"));
         firstStart.Children.Add(firstStartButtons);
 
         var firstStartPanel = new Panel();
         firstStartPanel.Children.Add(firstStart);
-        layout.Children.Add(CreateOverlay("IsFirstStart", new Border { Classes = { "dialog" }, Child = firstStartPanel }));
+        layout.Children.Add(CreateOverlay("IsFirstStartOpen", new Border { Classes = { "dialog" }, Child = firstStartPanel }));
 
         // Patch notes dialog
         var patchNotesDock = new DockPanel();
@@ -216,7 +216,7 @@ public partial class MainWindow : Window
 
         var patchNotesScroll = new ScrollViewer { Classes = { "dialogScroll" }, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         var patchNotes = Named(names, new MarkdownView(), "PatchNotes");
-        patchNotes.Bind(MarkdownView.MarkdownProperty, new Binding("PatchNotes"));
+        patchNotes.Bind(MarkdownView.MarkdownProperty, new Binding("PatchNotesMarkdown"));
         patchNotes.Bind(MarkdownView.LinkCommandProperty, new Binding("OpenLinkCommand"));
         patchNotesScroll.Content = patchNotes;
         patchNotesDock.Children.Add(patchNotesScroll);
@@ -231,23 +231,23 @@ public partial class MainWindow : Window
         readerDock.Children.Add(readerButtons);
 
         var newsReader = Named(names, new ContentControl(), "NewsReader");
-        newsReader.Bind(ContentControl.ContentProperty, new Binding("OpenNews"));
-        newsReader.ContentTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => BuildNewsReader());
+        newsReader.Bind(ContentControl.ContentProperty, new Binding("OpenedNews"));
+        newsReader.ContentTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => (Control)XamlClosure_2.Build_4(null!));
         readerDock.Children.Add(newsReader);
 
-        layout.Children.Add(CreateOverlay("IsNewsReaderOpen", new Border { Classes = { "dialog", "reader" }, Child = readerDock }));
+        layout.Children.Add(CreateOverlay("IsNewsOpen", new Border { Classes = { "dialog", "reader" }, Child = readerDock }));
 
         // About dialog
         var about = new StackPanel();
         about.Children.Add(new CasedText { Classes = { "dialogTitle" }, Value = "About" });
         var aboutName = new TextBlock { Classes = { "value" } };
-        aboutName.Bind(TextBlock.TextProperty, new Binding("AboutName"));
+        aboutName.Bind(TextBlock.TextProperty, new Binding("LauncherVersionText"));
         about.Children.Add(aboutName);
         var aboutVersion = new TextBlock { Classes = { "value" } };
-        aboutVersion.Bind(TextBlock.TextProperty, new Binding("AboutVersion"));
+        aboutVersion.Bind(TextBlock.TextProperty, new Binding("GameVersionText"));
         about.Children.Add(aboutVersion);
         about.Children.Add(new CasedText { Classes = { "label", "spaced" }, Value = "Logs" });
-        about.Children.Add(CreatePathBox(new TextBlock(), "LogFolder"));
+        about.Children.Add(CreatePathBox(new TextBlock(), "LogDirectory"));
         about.Children.Add(new TextBlock
         {
             Classes = { "dialogText", "spaced" },

@@ -62,7 +62,7 @@ public partial class MainWindow : Window
             contentView.Bind(NewsContentView.TextProperty, new Binding("Content"));
             contentView.Bind(NewsContentView.PicturesProperty, new Binding("Pictures"));
             contentView.Bind(NewsContentView.LinkCommandProperty, new Binding("OpenContentLinkCommand"));
-            contentView.Bind(Visual.IsVisibleProperty, new Binding("HasContent"));
+            contentView.Bind(Visual.IsVisibleProperty, new Binding("IsFormatted"));
 
             var linkButton = new Button();
             body.Children.Add(linkButton);

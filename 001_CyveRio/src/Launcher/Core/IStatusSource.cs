@@ -5,6 +5,3 @@ public interface IStatusSource
 {
     Task<StatusSnapshot> GetAsync(CancellationToken ct);
 }
-
-/// <summary>One read of the server status.</summary>
-public sealed record StatusSnapshot(ServiceState State, ServiceState LastKnown);

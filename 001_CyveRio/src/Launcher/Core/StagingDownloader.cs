@@ -4,6 +4,8 @@ using System.Net.Http.Headers;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 
+using CyveRio.Locales;
+
 namespace CyveRio.Launcher.Core;
 
 /// Downloads each file the update needs, a Brotli-packed copy at a time, into the staging folder.

@@ -4,9 +4,6 @@ using System.Text.Json;
 
 namespace CyveRio.Launcher.Core;
 
-/// <summary>Progress sink for <see cref="UpdateClient"/>: the current phase, bytes done/total where applicable, the file being worked on and a human-readable line.</summary>
-public sealed record UpdateProgress(UpdatePhase Phase, long BytesDone, long BytesTotal, string? CurrentFile, string Message);
-
 /// <summary>
 /// The outcome of comparing the installed build against the remote manifest: what is missing, what has to come down as packed blobs and
 /// what can be peeled out of the installed build's own bytes.

@@ -1,3 +1,5 @@
+using CyveRio.Locales;
+
 namespace CyveRio.Launcher.Core;
 
 /// Makes the install folder follow a manifest, taking from the staging folder what it can and deleting what fell away.

@@ -1,3 +1,5 @@
+using CyveRio.Locales;
+
 namespace CyveRio.Launcher.Core;
 
 /// <summary>Self-healing and record-rebuilding are decided here.</summary>

@@ -1,5 +1,7 @@
 using System.Net.Http;
 
+using CyveRio.Locales;
+
 namespace CyveRio.Launcher.Core;
 
 /// <summary>Check, apply and report. Nothing in here knows about any page or
@@ -91,7 +93,7 @@ public sealed class UpdateService : IUpdateService
     /// is only ever removed once everything it changed has arrived intact.</summary>
     public bool InstallIncomplete(string installDir)
     {
-        return InstallMarker.IsSetIn(installDir);
+        return InstallMarker.IsSet(installDir);
     }
 
     public string? InstalledVersion(string installDir)

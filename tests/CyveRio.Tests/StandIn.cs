@@ -1,0 +1,42 @@
+using CyveRio.Launcher.Core;
+using CyveRio.Stubs;
+
+namespace CyveRio.Tests;
+
+/// <summary>The stand-in servers on a free loopback port, over a data folder of the test's own.</summary>
+public sealed class StandIn : IAsyncDisposable
+{
+    public string Data { get; } = Directory.CreateTempSubdirectory("cyverio-standin-").FullName;
+    public StubServer Server { get; private set; } = null!;
+
+    public string Release => Path.Combine(Data, "release");
+
+    public static async Task<StandIn> StartAsync(string version = "1.0.0", string minLauncher = "1.0.0")
+    {
+        var standIn = new StandIn();
+        Directory.CreateDirectory(standIn.Release);
+        standIn.SetRelease(version, minLauncher);
+        standIn.Server = await StubServer.StartAsync(standIn.Data, 0);
+        return standIn;
+    }
+
+    public void SetRelease(string version, string minLauncher = "1.0.0") =>
+        File.WriteAllText(Path.Combine(Data, "release.json"),
+            $$"""{ "version": "{{version}}", "minLauncher": "{{minLauncher}}", "exe": "game.sh", "args": [] }""");
+
+    public void Write(string path, byte[] bytes)
+    {
+        var full = Path.Combine(Release, path);
+        Directory.CreateDirectory(Path.GetDirectoryName(full)!);
+        File.WriteAllBytes(full, bytes);
+    }
+
+    public LauncherConfig Config(params string[] keys) =>
+        new(new Uri(Server.BaseUrl, "cdn/"), new Uri(Server.BaseUrl, "auth/"), keys.Length > 0 ? keys : [Server.PublicKey], "CyveRio");
+
+    public async ValueTask DisposeAsync()
+    {
+        await Server.App.StopAsync();
+        Directory.Delete(Data, recursive: true);
+    }
+}
