@@ -113,6 +113,24 @@ public sealed class UpdateJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_download_cut_short_resumes_from_the_bytes_staged_before()
+    {
+        var ranges = new List<string>();
+        var service = new UpdateService(new HttpClient(new RecordingHandler(r => ranges.Add(r.Headers.Range?.ToString() ?? "whole"))),
+            _cdn.Config(), new Version(1, 0, 0), new UpdateOptions());
+        var plan = await service.CheckAsync(_install, false, default);
+        var chunk = plan.ToDownload.First(b => b.Path == "data/world.pak");
+        var packed = await new HttpClient().GetByteArrayAsync(new Uri(_cdn.Config().CdnBaseUrl, "client/files/" + chunk.Sha256));
+        Directory.CreateDirectory(Path.Combine(_install, ".staging"));
+        File.WriteAllBytes(Path.Combine(_install, ".staging", chunk.Sha256 + ".packed"), packed[..1000]);
+
+        await service.ApplyAsync(plan, null, default);
+
+        Assert.Equal(1, ranges.Count(r => r == "bytes=1000-"));
+        AssertInstalledAsReleased("1.0.0");
+    }
+
+    [Fact]
     public async Task A_release_that_needs_a_newer_launcher_is_planned_as_nothing_but_that()
     {
         await InstallAsync(Service());
@@ -141,6 +159,16 @@ public sealed class UpdateJobTests : IAsyncLifetime
         Assert.Null(InstalledState.Read(_install));
         Assert.False(File.Exists(Path.Combine(_install, "game.sh")));
         Assert.True((await Service().CheckAsync(to, false, default)).UpToDate);
+    }
+
+    private sealed class RecordingHandler(Action<HttpRequestMessage> seen) : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            if (request.RequestUri!.AbsolutePath.Contains("/client/files/"))
+                seen(request);
+            return base.SendAsync(request, ct);
+        }
     }
 
     /// <summary>Answers every packed file with bytes of the right length that aren't the file.</summary>
