@@ -15,6 +15,15 @@ public sealed class StandIn : IAsyncDisposable
     {
         var standIn = new StandIn();
         Directory.CreateDirectory(standIn.Release);
+        // The news, pictures, status and notes of the stand-in's own sample.
+        var sample = Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/sample");
+        foreach (var file in Directory.EnumerateFiles(sample, "*", SearchOption.AllDirectories)
+                     .Where(f => !Path.GetRelativePath(sample, f).StartsWith("release")))
+        {
+            var copy = Path.Combine(standIn.Data, Path.GetRelativePath(sample, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+            File.Copy(file, copy);
+        }
         standIn.SetRelease(version, minLauncher);
         standIn.Server = await StubServer.StartAsync(standIn.Data, 0);
         return standIn;
