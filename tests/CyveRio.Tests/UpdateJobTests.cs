@@ -69,6 +69,19 @@ public sealed class UpdateJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_new_version_with_the_same_files_is_recorded_without_a_download()
+    {
+        await InstallAsync(Service());
+        _cdn.SetRelease("1.0.1");
+
+        var plan = await Service().CheckAsync(_install, false, default);
+
+        Assert.True(plan.UpToDate);
+        Assert.Equal("1.0.1", plan.InstalledVersion);
+        Assert.Equal("1.0.1", Service().InstalledVersion(_install));
+    }
+
+    [Fact]
     public async Task Repair_finds_a_file_changed_behind_the_record()
     {
         await InstallAsync(Service());

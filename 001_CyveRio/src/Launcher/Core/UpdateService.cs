@@ -46,6 +46,8 @@ public sealed class UpdateService : IUpdateService
         // or a stale record rewrites it as well.
         if (plan.UpToDate)
         {
+            // Every file is the manifest's, so the folder holds that version, whatever the old record said.
+            plan = plan with { InstalledVersion = manifest.Version };
             if (recordStale)
             {
                 // Writing the record also clears the incomplete-install marker, so both branches
