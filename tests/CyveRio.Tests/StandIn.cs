@@ -31,7 +31,7 @@ public sealed class StandIn : IAsyncDisposable
 
     public void SetRelease(string version, string minLauncher = "1.0.0") =>
         File.WriteAllText(Path.Combine(Data, "release.json"),
-            $$"""{ "version": "{{version}}", "minLauncher": "{{minLauncher}}", "exe": "game.sh", "args": [] }""");
+            $$"""{ "version": "{{version}}", "minLauncher": "{{minLauncher}}", "exe": "CyveRio.exe", "args": ["30"] }""");
 
     public void Write(string path, byte[] bytes)
     {

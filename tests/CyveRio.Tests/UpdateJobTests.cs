@@ -13,7 +13,7 @@ public sealed class UpdateJobTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _cdn = await StandIn.StartAsync();
-        _cdn.Write("game.sh", "#!/bin/sh\nsleep 30\n"u8.ToArray());
+        _cdn.Write("CyveRio.exe", "#!/bin/sh\nsleep 30\n"u8.ToArray());
         _cdn.Write("data/world.pak", _big);
         _cdn.Write("data/old.txt", "dropped in 1.1.0"u8.ToArray());
     }
@@ -121,7 +121,7 @@ public sealed class UpdateJobTests : IAsyncLifetime
 
         Assert.Equal(PlayerMessages.DownloadFailed(plan.ToDownload.OrderByDescending(b => b.PackedSize).First().Path), e.Message);
         Assert.Equal(4, tries);
-        Assert.False(File.Exists(Path.Combine(_install, "game.sh")));
+        Assert.False(File.Exists(Path.Combine(_install, "CyveRio.exe")));
         Assert.Null(InstalledState.Read(_install));
     }
 
@@ -170,7 +170,7 @@ public sealed class UpdateJobTests : IAsyncLifetime
         await mover.MoveAsync(_install, to, null, default);
         Assert.Equal(_big, File.ReadAllBytes(Path.Combine(to, "data/world.pak")));
         Assert.Null(InstalledState.Read(_install));
-        Assert.False(File.Exists(Path.Combine(_install, "game.sh")));
+        Assert.False(File.Exists(Path.Combine(_install, "CyveRio.exe")));
         Assert.True((await Service().CheckAsync(to, false, default)).UpToDate);
     }
 
