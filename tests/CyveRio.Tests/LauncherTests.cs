@@ -36,8 +36,11 @@ public sealed class LauncherTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        // What the test opened stops its timers and downloads before the next test starts.
+        await Session.Dispatch(() => _opened.ForEach(viewModel => viewModel.Dispose()), default);
         await _servers.DisposeAsync();
-        Directory.Delete(_home, recursive: true);
+        // A window of the test may still be writing its log or pictures there.
+        try { Directory.Delete(_home, recursive: true); } catch (IOException) { }
     }
 
     private static Task<T> OnUi<T>(Func<Task<T>> action) => Session.Dispatch(action, default);
@@ -56,12 +59,15 @@ public sealed class LauncherTests : IAsyncLifetime
     private string Settings => Path.Combine(_home, "CyveRio", "launcher.json");
     private string Install => Path.Combine(_home, "CyveRio", "game");
 
+    private readonly List<MainViewModel> _opened = [];
+
     /// <summary>The window as the program builds it, opened.</summary>
     private MainViewModel Open()
     {
         var window = CompositionRoot.CreateMainWindow(new FileLog(Path.Combine(_home, "logs")));
         window.Show();
-        return Assert.IsType<MainViewModel>(window.DataContext);
+        _opened.Add(Assert.IsType<MainViewModel>(window.DataContext));
+        return _opened[^1];
     }
 
     /// <summary>The view model joined as CompositionRoot joins it, with a shell that records what it is asked.</summary>
@@ -75,6 +81,7 @@ public sealed class LauncherTests : IAsyncLifetime
             new GameProcess(), new InstallMover(), new VelopackLauncherUpdater(new LauncherFeed(http, config), log),
             new HttpNewsImageLoader(http, log, config.AuthUrl), shell, new DispatcherTimers(), log));
         _ = viewModel.StartAsync();
+        _opened.Add(viewModel);
         return viewModel;
     }
 
@@ -257,6 +264,21 @@ public sealed class LauncherTests : IAsyncLifetime
         await Until(() => viewModel.State == LauncherState.Ready);
         Assert.Equal("1.0.1", viewModel.InstalledVersion);
         Assert.Equal(100_001, new FileInfo(Path.Combine(Install, "data/world.pak")).Length);
+        return true;
+    });
+
+    [Fact]
+    public Task A_release_that_needs_a_newer_launcher_says_so_and_keeps_the_installed_game_playable() => OnUi(async () =>
+    {
+        await Installed(Open());
+        _servers.SetRelease("2.0.0", minLauncher: "1.1.0");
+
+        var viewModel = Open();
+        await Until(() => viewModel.State == LauncherState.Failed);
+
+        Assert.StartsWith("This release needs launcher 1.1.0 or newer, and this launcher can't update itself", viewModel.ProgressText);
+        Assert.True(viewModel.ProgressIsError);
+        Assert.True(viewModel.ShowSecondaryPlay && viewModel.PlayCommand.CanExecute(null));
         return true;
     });
 
