@@ -92,16 +92,21 @@ public sealed partial class StubServer
         foreach (var path in Directory.EnumerateFiles(release, "*", SearchOption.AllDirectories).Order(StringComparer.Ordinal))
         {
             var bytes = File.ReadAllBytes(path);
-            var entry = Blob(bytes);
-            entry["path"] = Path.GetRelativePath(release, path).Replace('\\', '/');
+            JsonObject entry;
             if (bytes.Length > ChunkSize)
             {
                 var chunks = new JsonArray();
                 for (var at = 0; at < bytes.Length; at += ChunkSize)
                     chunks.Add(Blob(bytes[at..Math.Min(bytes.Length, at + ChunkSize)]));
-                entry["chunks"] = chunks;
-                entry["packedSize"] = chunks.Sum(c => (int)c!["packedSize"]!);
+                entry = new JsonObject
+                {
+                    ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(bytes)), ["size"] = bytes.Length,
+                    ["packedSize"] = chunks.Sum(c => (int)c!["packedSize"]!), ["chunks"] = chunks,
+                };
             }
+            else
+                entry = Blob(bytes);
+            entry["path"] = Path.GetRelativePath(release, path).Replace('\\', '/');
             files.Add(entry);
         }
         manifest["schema"] ??= 2;
