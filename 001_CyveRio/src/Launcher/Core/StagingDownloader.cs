@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
-
 using CyveRio.Locales;
 
 namespace CyveRio.Launcher.Core;

@@ -1,5 +1,4 @@
 using System.Net.Http;
-
 using CyveRio.Locales;
 
 namespace CyveRio.Launcher.Core;
