@@ -69,6 +69,26 @@ public sealed class LauncherSelfUpdateTests : IAsyncLifetime
         Assert.Empty(_restartedInto);
     }
 
+    [Fact]
+    public async Task A_package_whose_server_cannot_be_reached_fails_as_an_update_error()
+    {
+        Package("1.1.0");
+
+        var e = await Assert.ThrowsAsync<UpdateException>(() => UpdateAsync(new UnreachableHandler()));
+
+        Assert.Equal(Locales.PlayerMessages.FailedTransient, e.Message);
+        Assert.Empty(_restartedInto);
+    }
+
+    /// <summary>Answers every package request as a server that can't be reached.</summary>
+    private sealed class UnreachableHandler() : DelegatingHandler(new SocketsHttpHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
+            request.RequestUri!.AbsolutePath.EndsWith(".nupkg")
+                ? throw new HttpRequestException("Connection refused")
+                : base.SendAsync(request, ct);
+    }
+
     /// <summary>Changes one byte of every package on the way.</summary>
     private sealed class AlteringHandler() : DelegatingHandler(new SocketsHttpHandler())
     {

@@ -286,12 +286,15 @@ public static partial class NewsMarkup
             // Links never nest: inside a link's label a '[' is plain text.
             if (c == '[' && link is null && TryLink(text, index, out string label, out string address, out int next))
             {
-                // An empty label shows the address itself, so the words and the address then
-                // match.
+                // An empty label shows the address itself, word for word and not read as markup,
+                // so the words and the address then match.
                 if (IsLink(address))
                 {
                     Flush();
-                    Inlines(label.Length > 0 ? label : address, bold, italic, address, runs, line, problems);
+                    if (label.Length > 0)
+                        Inlines(label, bold, italic, address, runs, line, problems);
+                    else
+                        runs.Add(new NewsRun(address, bold, italic, address));
                 }
                 else
                 {

@@ -54,9 +54,9 @@ public static class InstallFolders
     public static bool IsInside(string inner, string outer)
     {
         // The added separator makes the prefix test stop at a folder boundary; equal paths still
-        // match.
-        var inside = Normalize(inner) + Path.DirectorySeparatorChar;
-        var within = Normalize(outer) + Path.DirectorySeparatorChar;
+        // match. A root already ends in one, so it gets no second.
+        var inside = Normalize(inner).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+        var within = Normalize(outer).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return inside.StartsWith(within,
                                  OperatingSystem.IsWindows() || OperatingSystem.IsMacOS()
                                      ? StringComparison.OrdinalIgnoreCase

@@ -611,8 +611,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        // A running game holds its files open; moving them would fail partway.
-        if (_s.Game.IsRunning(from, InstalledExe().Exe)) { SetProgress(ProgressPercent, "Close " + ProductName + " before moving it.", true); return; }
+        // A running game holds its files open; moving them would fail partway. A process list that
+        // can't be read counts as no game running, as it does for the watch.
+        bool running;
+        try { running = _s.Game.IsRunning(from, InstalledExe().Exe); }
+        catch (Exception e) { _s.Log.Warn("Couldn't tell whether the game runs", e); running = false; }
+        if (running) { SetProgress(ProgressPercent, "Close " + ProductName + " before moving it.", true); return; }
 
         var op = ++_operation;
         State = LauncherState.Moving;

@@ -83,9 +83,10 @@ public sealed class LauncherFeed : ILauncherFeed
         {
             TryDelete(localFile);
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or HttpRequestException)
         {
-            // An IO error on the first attempt is not retried.
+            // An IO or connection error on the first attempt is not retried.
+            TryDelete(localFile);
             throw new UpdateException(PlayerMessages.FailedTransient, e);
         }
 
@@ -100,7 +101,7 @@ public sealed class LauncherFeed : ILauncherFeed
             TryDelete(localFile);
             throw new UpdateException(PlayerMessages.DownloadBadTwice, e);
         }
-        catch (IOException e)
+        catch (Exception e) when (e is IOException or HttpRequestException)
         {
             TryDelete(localFile);
             throw new UpdateException(PlayerMessages.FailedTransient, e);

@@ -197,8 +197,9 @@ public sealed class UpdateService : IUpdateService
         UpdateInstaller.Install(plan, staging, tracker, _product);
 
         // The Done phase shows the planned download size as both done and total, which makes a
-        // full bar.
-        tracker.Start(UpdatePhase.Done, plan.DownloadBytes, PlayerMessages.UpToDate(_product), plan.DownloadBytes);
+        // full bar; a plan with nothing to download counts as one byte, so its bar is full too.
+        var shown = Math.Max(plan.DownloadBytes, 1);
+        tracker.Start(UpdatePhase.Done, shown, PlayerMessages.UpToDate(_product), shown);
     }
 
     /// <summary>Everything the installing phase will reach for, proven to
