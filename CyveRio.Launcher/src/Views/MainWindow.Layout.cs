@@ -232,7 +232,7 @@ public partial class MainWindow : Window
 
         var newsReader = Named(names, new ContentControl(), "NewsReader");
         newsReader.Bind(ContentControl.ContentProperty, new Binding("OpenedNews"));
-        newsReader.ContentTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => (Control)XamlClosure_2.Build_4(null!));
+        newsReader.ContentTemplate = new FuncDataTemplate<NewsItemViewModel>((_, _) => BuildNewsReader());
         readerDock.Children.Add(newsReader);
 
         layout.Children.Add(CreateOverlay("IsNewsOpen", new Border { Classes = { "dialog", "reader" }, Child = readerDock }));

@@ -1,5 +1,5 @@
 using Avalonia;
-using global::Avalonia.Controls;
+using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using CyveRio.Launcher.Views.Controls;
-using Velopack;
 
 namespace CyveRio.Launcher.Views
 {

@@ -3,10 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Styling;
-using CyveRio.Launcher.ViewModels;
-using CyveRio.Launcher.Services;
 using CyveRio.Launcher.Views.Controls;
-using Avalonia.Markup.Xaml;
 
 namespace CyveRio.Launcher.Views;
 
