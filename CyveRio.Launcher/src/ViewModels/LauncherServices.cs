@@ -3,7 +3,7 @@ namespace CyveRio.Launcher.ViewModels;
 using CyveRio.Launcher.Core;
 using CyveRio.Launcher.Services;
 
-/// <summary>Everything <see cref="LauncherViewModel"/> needs to orchestrate the launcher — the domain-layer
+/// <summary>Everything <see cref="MainViewModel"/> needs to orchestrate the launcher — the domain-layer
 /// implementations plus the UI-facing services — gathered into one immutable bundle and supplied to the
 /// view-model constructor.</summary>
 public sealed record LauncherServices(

@@ -41,7 +41,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // more than either.
     public static readonly TimeSpan GameStartWait = TimeSpan.FromSeconds(60);
 
-    private readonly LauncherServices _s;
+    private readonly LauncherServices _services;
     private readonly CancellationTokenSource _lifetime = new();
     private readonly List<IDisposable> _timers = new();
     private ReleaseManifest? _manifest;
@@ -64,7 +64,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public MainViewModel(LauncherServices services)
     {
-        _s = services;
+        _services = services;
     }
 
     [ObservableProperty]
@@ -168,7 +168,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public string InstallDirText => InstallDir ?? "Not chosen yet";
     // BETA is on the window title until a stable release.
-    public string ProductName => _s.Config.ProductName;
+    public string ProductName => _services.Config.ProductName;
     public string WindowTitle => ProductName + " (BETA)";
     public string InstallTitle => "Install " + ProductName;
 
@@ -182,15 +182,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
     }
 
-    public string LauncherVersionText => "Launcher " + Texts.Version(_s.LauncherVersion);
+    public string LauncherVersionText => "Launcher " + Texts.Version(_services.LauncherVersion);
     public string GameVersionText => InstalledVersion is null ? "Game not installed" : "Game " + InstalledVersion;
-    public string LogDirectory => _s.Log.Directory;
+    public string LogDirectory => _services.Log.Directory;
 
     // The launcher's own update runs before anything else. News and status never block on the
     // game's repository either; they fill in beside it.
     public async Task StartAsync()
     {
-        _s.Log.Info($"Launcher {Texts.Version(_s.LauncherVersion)} on {Environment.OSVersion.Platform}; CDN {_s.Config.CdnBaseUrl}, auth {_s.Config.AuthUrl}");
+        _services.Log.Info($"Launcher {Texts.Version(_services.LauncherVersion)} on {Environment.OSVersion.Platform}; CDN {_services.Config.CdnBaseUrl}, auth {_services.Config.AuthUrl}");
         _settings = LoadSettings();
         if (_settings.InstallDir is { } dir)
         {
@@ -208,7 +208,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             if (_settings.InstallDir is null)
             {
-                FirstStartFolder = _s.Settings.DefaultInstallDir;
+                FirstStartFolder = _services.Settings.DefaultInstallDir;
                 IsFirstStartOpen = true;
                 State = LauncherState.ChoosingFolder;
                 SetProgress(0, "Choose where to install " + ProductName + ".");
@@ -226,7 +226,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // A timer added while the window is closing is disposed at once.
     private void AddTimer(TimeSpan interval, Func<Task> tick)
     {
-        var timer = _s.Timers.Every(interval, tick);
+        var timer = _services.Timers.Every(interval, tick);
         // StartAsync awaits before adding the re-check timer, so the window can close first;
         // Dispose has already run through _timers by then and would never see this one.
         if (_lifetime.IsCancellationRequested) timer.Dispose();
@@ -240,9 +240,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // A launcher not installed by its setup (run from a checkout, say) has nothing to replace;
         // skip quietly rather than log it as a failure.
-        if (!_s.LauncherUpdater.IsInstalled)
+        if (!_services.LauncherUpdater.IsInstalled)
         {
-            _s.Log.Info("Launcher self-update skipped: this launcher wasn't installed by its setup (development build)");
+            _services.Log.Info("Launcher self-update skipped: this launcher wasn't installed by its setup (development build)");
             return false;
         }
 
@@ -250,7 +250,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         SetProgress(0, "Checking for updates...");
         try
         {
-            var outcome = await _s.LauncherUpdater.UpdateAsync(new UiProgress<int>(ShowLauncherDownload), _lifetime.Token);
+            var outcome = await _services.LauncherUpdater.UpdateAsync(new UiProgress<int>(ShowLauncherDownload), _lifetime.Token);
             if (outcome != LauncherUpdateOutcome.Restarting) return false;
             State = LauncherState.UpdatingLauncher;
             // Restarting means the updater is about to replace and relaunch this process;
@@ -261,7 +261,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         }
         catch (Exception e) when (!_lifetime.IsCancellationRequested)
         {
-            _s.Log.Warn("The launcher's own update check failed", e);
+            _services.Log.Warn("The launcher's own update check failed", e);
             return false;
         }
         catch (OperationCanceledException) { return true; }
@@ -304,10 +304,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         SetProgress(0, repair ? "Checking every file..." : "Checking for updates...");
         var watch = Stopwatch.StartNew();
         UpdatePlan plan;
-        try { plan = await _s.Updates.CheckAsync(dir, repair, _lifetime.Token); }
+        try { plan = await _services.Updates.CheckAsync(dir, repair, _lifetime.Token); }
         catch (Exception e) { Fail(op, e, repair ? "Repair check" : "Update check"); return; }
         if (op != _operation) return;
-        _s.Log.Info($"{(repair ? "Repair check" : "Check")}: release {plan.Manifest.Version} (protocol {plan.Manifest.Protocol}), " +
+        _services.Log.Info($"{(repair ? "Repair check" : "Check")}: release {plan.Manifest.Version} (protocol {plan.Manifest.Protocol}), " +
             $"installed {plan.InstalledVersion ?? "nothing"}; {plan.ToPlace.Count} files ({Texts.Bytes(plan.DownloadBytes)}) to download, {plan.ToDelete.Count} to delete; launcher update required: {plan.LauncherUpdateRequired}; {Texts.Duration(watch.Elapsed)}");
         _manifest = plan.Manifest;
         LatestVersion = plan.Manifest.Version;
@@ -333,11 +333,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Cleared on both paths before anything else runs, so a stray progress report after a
         // failure finds it false.
         _applying = true;
-        try { await _s.Updates.ApplyAsync(plan, new UiProgress<UpdateProgress>(p => OnUpdateProgress(op, p)), _lifetime.Token); }
+        try { await _services.Updates.ApplyAsync(plan, new UiProgress<UpdateProgress>(p => OnUpdateProgress(op, p)), _lifetime.Token); }
         catch (Exception e) { _applying = false; Fail(op, e, "Update"); return; }
         _applying = false;
         if (op != _operation) return;
-        _s.Log.Info($"Installed {plan.Manifest.Version}: {plan.ToPlace.Count} files, {Texts.Bytes(plan.DownloadBytes)}, {Texts.Duration(watch.Elapsed)}");
+        _services.Log.Info($"Installed {plan.Manifest.Version}: {plan.ToPlace.Count} files, {Texts.Bytes(plan.DownloadBytes)}, {Texts.Duration(watch.Elapsed)}");
         InstalledVersion = plan.Manifest.Version;
         EnterReady(null);
     }
@@ -353,7 +353,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             case UpdatePhase.Checking:
             case UpdatePhase.Downloading:
                 State = LauncherState.Updating;
-                SetProgress(Texts.Percent(p.BytesDone, p.BytesTotal), $"Downloading {Texts.Bytes(p.BytesDone)} of {Texts.Bytes(p.BytesTotal)}" + (string.IsNullOrEmpty(p.CurrentFile) ? "" : "  ·  " + System.IO.Path.GetFileName(p.CurrentFile)));
+                SetProgress(Texts.Percent(p.BytesDone, p.BytesTotal), $"Downloading {Texts.Bytes(p.BytesDone)} of {Texts.Bytes(p.BytesTotal)}" + (string.IsNullOrEmpty(p.CurrentFile) ? "" : "  ·  " + Path.GetFileName(p.CurrentFile)));
                 break;
             case UpdatePhase.Installing:
                 State = LauncherState.Updating;
@@ -370,17 +370,17 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // self-updatable there is nothing to do locally: the update comes with its next installer.
     private async Task RequiredLauncherUpdateAsync(int op, ReleaseManifest manifest)
     {
-        _s.Log.Info($"Release {manifest.Version} needs launcher {manifest.MinLauncher} (this is {Texts.Version(_s.LauncherVersion)})");
+        _services.Log.Info($"Release {manifest.Version} needs launcher {manifest.MinLauncher} (this is {Texts.Version(_services.LauncherVersion)})");
         State = LauncherState.UpdatingLauncher;
         SetProgress(0, "Updating the launcher...");
-        if (!_s.LauncherUpdater.IsInstalled)
+        if (!_services.LauncherUpdater.IsInstalled)
         {
             Fail(op, new UpdateException("This release needs launcher " + manifest.MinLauncher + " or newer, and this launcher can't update itself (it wasn't installed by its setup). Install the new launcher."), "Launcher update");
             return;
         }
         try
         {
-            var outcome = await _s.LauncherUpdater.UpdateAsync(new UiProgress<int>(ShowLauncherDownload), _lifetime.Token);
+            var outcome = await _services.LauncherUpdater.UpdateAsync(new UiProgress<int>(ShowLauncherDownload), _lifetime.Token);
             if (op != _operation) return;
             if (outcome == LauncherUpdateOutcome.Restarting) SetProgress(100, "Updating the launcher...");
             else Fail(op, new UpdateException("This release needs a newer launcher, which isn't available yet. Try again later."), "Launcher update");
@@ -409,7 +409,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Cancellation on shutdown is not a failure; anything else cancelled still reports.
         if (e is OperationCanceledException && _lifetime.IsCancellationRequested) return;
         var shown = e is UpdateException ? e.Message : GenericFailure;
-        if (e is UpdateException) _s.Log.Warn(what + " failed: " + e.Message, e.InnerException); else _s.Log.Error(what + " failed", e);
+        if (e is UpdateException) _services.Log.Warn(what + " failed: " + e.Message, e.InnerException); else _services.Log.Error(what + " failed", e);
         State = LauncherState.Failed;
         // Play stays available after a failure only while the folder holds a complete install; a
         // failed check is ambiguous, so it counts as incomplete.
@@ -425,11 +425,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (InstallDir is not { } dir) return false;
         try
         {
-            if (!_s.Updates.InstallIncomplete(dir)) return false;
-            _s.Log.Info("The last update didn't finish replacing files: no Play until an update or a repair completes");
+            if (!_services.Updates.InstallIncomplete(dir)) return false;
+            _services.Log.Info("The last update didn't finish replacing files: no Play until an update or a repair completes");
             return true;
         }
-        catch (Exception ex) { _s.Log.Warn("Couldn't tell whether the last update finished; no Play until one does", ex); return true; }
+        catch (Exception ex) { _services.Log.Warn("Couldn't tell whether the last update finished; no Play until one does", ex); return true; }
     }
 
     private void SetProgress(int percent, string text, bool error = false)
@@ -448,13 +448,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // one, but a real one started meanwhile overtakes it.
         var op = _operation;
         UpdatePlan plan;
-        try { plan = await _s.Updates.CheckAsync(dir, false, _lifetime.Token); }
-        catch (Exception e) when (!_lifetime.IsCancellationRequested) { _s.Log.Warn("Background update check failed", e); return; }
+        try { plan = await _services.Updates.CheckAsync(dir, false, _lifetime.Token); }
+        catch (Exception e) when (!_lifetime.IsCancellationRequested) { _services.Log.Warn("Background update check failed", e); return; }
         catch (OperationCanceledException) { return; }
         // The state is read again after the await because the player may have pressed Play, Repair
         // or Move while the check ran.
         if (op != _operation || State != LauncherState.Ready || plan.UpToDate) return;
-        _s.Log.Info("Background check: release " + plan.Manifest.Version + " is available");
+        _services.Log.Info("Background check: release " + plan.Manifest.Version + " is available");
         _manifest = plan.Manifest;
         LatestVersion = plan.Manifest.Version;
         State = LauncherState.UpdateAvailable;
@@ -475,26 +475,26 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // A game already running from this folder is the visitor's instance, not ours to
             // start twice over.
-            if (_s.Game.IsRunning(dir, exe))
+            if (_services.Game.IsRunning(dir, exe))
             {
                 WatchGame(dir, exe, ProductName + " is already running.", true);
                 return Task.CompletedTask;
             }
-            _s.Game.Start(dir, exe, args);
-            _s.Log.Info("Started the game " + InstalledVersion);
+            _services.Game.Start(dir, exe, args);
+            _services.Log.Info("Started the game " + InstalledVersion);
             WatchGame(dir, exe, ProductName + " is starting...", false);
-            _s.Shell.MinimizeWindow();
+            _services.Shell.MinimizeWindow();
         }
         catch (UpdateException e)
         {
             // A refusal with a sentence for the visitor: say why, on the progress line, in red.
             // Nothing changed, so the Play button is still right there to try again.
-            _s.Log.Warn("Play: " + e.Message, e.InnerException);
+            _services.Log.Warn("Play: " + e.Message, e.InnerException);
             SetProgress(ProgressPercent, e.Message, true);
         }
         catch (Exception e)
         {
-            _s.Log.Error("Play failed", e);
+            _services.Log.Error("Play failed", e);
             SetProgress(ProgressPercent, ProductName + " couldn't be started. The log (menu, Open logs) says why.", true);
         }
         return Task.CompletedTask;
@@ -522,7 +522,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // came up is given up on. Ceiling keeps a wait that does not divide evenly from coming out
         // one tick short.
         var seenTimeOut = (int)Math.Ceiling(GameStartWait / GameWatchInterval);
-        _gameWatch = _s.Timers.Every(GameWatchInterval, async () =>
+        _gameWatch = _services.Timers.Every(GameWatchInterval, async () =>
         {
             // A tick queued before StopWatchingGame can still run; the id it captured no longer
             // matches and it does nothing.
@@ -534,8 +534,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // seen ends the watch once its wait runs out rather than leaving it going.
             bool running = await Task.Run(() =>
             {
-                try { return _s.Game.IsRunning(dir, exe); }
-                catch (Exception e) { _s.Log.Warn("Couldn't tell whether the game runs", e); return false; }
+                try { return _services.Game.IsRunning(dir, exe); }
+                catch (Exception e) { _services.Log.Warn("Couldn't tell whether the game runs", e); return false; }
             });
             if (watch != _gameWatchId) return; // an event since the check stopped this watch
             if (ProgressText != _playLine) { StopWatchingGame(); return; } // something wrote its own progress since
@@ -545,7 +545,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // Not running: a game that never came up gets a little while longer; one that ran and
             // exited, or one that never came up in time, ends the watch.
             if (!seen && --seenTimeOut > 0) return;
-            if (!seen) _s.Log.Warn("The game wasn't seen running within " + Texts.Duration(GameStartWait) + " of Play");
+            if (!seen) _services.Log.Warn("The game wasn't seen running within " + Texts.Duration(GameStartWait) + " of Play");
             StopWatchingGame();
             SetProgress(_beforePlay.Percent, _beforePlay.Text, _beforePlay.Error);
         });
@@ -568,7 +568,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private (string Exe, IReadOnlyList<string> Args) InstalledExe() =>
         _manifest is { } manifest && manifest.Version == InstalledVersion
             ? (manifest.Exe, manifest.Args)
-            : ("CyveRio.exe", Array.Empty<string>());
+            : (Product.GameExe, Array.Empty<string>());
 
     [RelayCommand]
     private async Task ChooseFirstStartFolderAsync()
@@ -582,7 +582,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // Guards a call from MainAction or a direct call made after the state has moved on.
         if (State != LauncherState.ChoosingFolder || FirstStartFolder.Length == 0) return;
         var dir = FirstStartFolder;
-        _s.Log.Info("Install folder chosen");
+        _services.Log.Info("Install folder chosen");
         SaveSettings(_settings with { InstallDir = dir });
         InstallDir = dir;
         IsFirstStartOpen = false;
@@ -614,8 +614,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // A running game holds its files open; moving them would fail partway. A process list that
         // can't be read counts as no game running, as it does for the watch.
         bool running;
-        try { running = _s.Game.IsRunning(from, InstalledExe().Exe); }
-        catch (Exception e) { _s.Log.Warn("Couldn't tell whether the game runs", e); running = false; }
+        try { running = _services.Game.IsRunning(from, InstalledExe().Exe); }
+        catch (Exception e) { _services.Log.Warn("Couldn't tell whether the game runs", e); running = false; }
         if (running) { SetProgress(ProgressPercent, "Close " + ProductName + " before moving it.", true); return; }
 
         var op = ++_operation;
@@ -624,12 +624,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var watch = Stopwatch.StartNew();
         try
         {
-            await _s.Mover.MoveAsync(from, to, new UiProgress<UpdateProgress>(p => OnMoveProgress(op, p)), _lifetime.Token);
-            _s.Log.Info("Moved the install in " + Texts.Duration(watch.Elapsed));
+            await _services.Mover.MoveAsync(from, to, new UiProgress<UpdateProgress>(p => OnMoveProgress(op, p)), _lifetime.Token);
+            _services.Log.Info("Moved the install in " + Texts.Duration(watch.Elapsed));
         }
         catch (Exception e) when (!_lifetime.IsCancellationRequested)
         {
-            _s.Log.Warn("Moving the install failed; installing fresh in the new folder", e);
+            _services.Log.Warn("Moving the install failed; installing fresh in the new folder", e);
             _pendingNote = "The files couldn't be moved, so " + ProductName + " was installed fresh in the new folder.";
         }
         catch (OperationCanceledException) { return; }
@@ -657,7 +657,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // A failure to save is logged: the folder works this session.
     private void SetInstallDir(string dir)
     {
-        _s.Log.Info("Install folder changed");
+        _services.Log.Info("Install folder changed");
         SaveSettings(_settings with { InstallDir = dir });
         InstallDir = dir;
     }
@@ -666,15 +666,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // taking the window down with it.
     private async Task<string?> PickFolderAsync(string current)
     {
-        try { return await _s.Shell.PickInstallFolderAsync(current); }
-        catch (Exception e) { _s.Log.Warn("The folder picker failed", e); return null; }
+        try { return await _services.Shell.PickInstallFolderAsync(current); }
+        catch (Exception e) { _services.Log.Warn("The folder picker failed", e); return null; }
     }
 
     // Re-verifies every file against the manifest.
     [RelayCommand(CanExecute = nameof(CanRepair))]
     private Task RepairAsync()
     {
-        _s.Log.Info("Repair requested");
+        _services.Log.Info("Repair requested");
         return CheckAndUpdateAsync(repair: true);
     }
 
@@ -744,7 +744,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         try
         {
-            var notes = await _s.PatchNotes.GetAsync(version, _lifetime.Token);
+            var notes = await _services.PatchNotes.GetAsync(version, _lifetime.Token);
             // A download that finished as the window closed is still no answer.
             if (_lifetime.IsCancellationRequested) return null;
             return string.IsNullOrWhiteSpace(notes) ? new NotesText(PatchNotesNone, false) : new NotesText(notes, true);
@@ -752,7 +752,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { return null; }
         catch (Exception e)
         {
-            _s.Log.Warn("Patch notes " + version + ": " + e.Message, e is UpdateException ? e.InnerException : e);
+            _services.Log.Warn("Patch notes " + version + ": " + e.Message, e is UpdateException ? e.InnerException : e);
             return _lifetime.IsCancellationRequested ? null : new NotesText(PatchNotesUnavailable, false);
         }
     }
@@ -761,7 +761,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     // Opens the folder, not the file.
     [RelayCommand]
-    private void OpenLogs() => _s.Shell.OpenFolder(_s.Log.Directory);
+    private void OpenLogs() => _services.Shell.OpenFolder(_services.Log.Directory);
 
     [RelayCommand]
     private void ShowAbout()
@@ -795,16 +795,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void CloseNews() => IsNewsOpen = false;
 
     [RelayCommand]
-    private void OpenLink(Uri? url) { if (url is not null && LinkRules.IsOpenable(url)) _s.Shell.OpenUrl(url); }
+    private void OpenLink(Uri? url) { if (url is not null && LinkRules.IsOpenable(url)) _services.Shell.OpenUrl(url); }
 
     public async Task LoadNewsAsync()
     {
         // A failed fetch clears any earlier items and shows the fallback line.
         IReadOnlyList<NewsItem> items;
-        try { items = await _s.News.GetAsync(_lifetime.Token); }
+        try { items = await _services.News.GetAsync(_lifetime.Token); }
         catch (Exception e) when (!_lifetime.IsCancellationRequested)
         {
-            _s.Log.Warn("News: " + e.Message, e is UpdateException ? e.InnerException : e);
+            _services.Log.Warn("News: " + e.Message, e is UpdateException ? e.InnerException : e);
             News.Clear();
             ShowNews();
             NewsMessage = NewsUnavailable;
@@ -830,7 +830,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (shown.Count > 0 && shown[0].Id != lastSeen) SaveSettings(_settings with { LastNewsId = shown[0].Id });
 
         // Unreferenced cache entries go; the news icons are deliberately never pinned.
-        _s.NewsImages.Retain(News.Select(n => n.PictureUrls).SelectMany(u => u).Distinct().ToList());
+        _services.NewsImages.Retain(News.Select(n => n.PictureUrls).SelectMany(u => u).Distinct().ToList());
         // Images load after the lists are filled, so the text shows first and each picture lands
         // when it arrives; a failed image leaves its placeholder.
         await Task.WhenAll(News.Where(n => n.ImageUrl is not null).Select(n => LoadImageAsync(n.ImageUrl!, image => n.Image = image))
@@ -849,16 +849,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // cosmetic and the first start overlay must never wait on them.
     private async Task LoadImageAsync(Uri url, Action<Avalonia.Media.IImage?> loaded)
     {
-        try { loaded(await _s.NewsImages.LoadAsync(url, _lifetime.Token)); }
-        catch (Exception e) when (!_lifetime.IsCancellationRequested) { _s.Log.Warn("A news image failed", e); }
+        try { loaded(await _services.NewsImages.LoadAsync(url, _lifetime.Token)); }
+        catch (Exception e) when (!_lifetime.IsCancellationRequested) { _services.Log.Warn("A news image failed", e); }
         catch (OperationCanceledException) { }
     }
 
     public async Task RefreshStatusAsync()
     {
         StatusSnapshot snapshot;
-        try { snapshot = await _s.Status.GetAsync(_lifetime.Token); }
-        catch (Exception e) when (!_lifetime.IsCancellationRequested) { _s.Log.Warn("Status check failed", e); snapshot = new StatusSnapshot(ServiceState.Unknown, Array.Empty<ServerStatus>()); }
+        try { snapshot = await _services.Status.GetAsync(_lifetime.Token); }
+        catch (Exception e) when (!_lifetime.IsCancellationRequested) { _services.Log.Warn("Status check failed", e); snapshot = new StatusSnapshot(ServiceState.Unknown, Array.Empty<ServerStatus>()); }
         catch (OperationCanceledException) { return; }
 
         // The shown lines carry the result; the log carries every login state that differs from
@@ -866,7 +866,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // seconds.
         if (_loggedLoginState != snapshot.Login)
         {
-            _s.Log.Info($"Login server {snapshot.Login.ToString().ToLowerInvariant()}; {snapshot.Servers.Count} game servers listed");
+            _services.Log.Info($"Login server {snapshot.Login.ToString().ToLowerInvariant()}; {snapshot.Servers.Count} game servers listed");
             _loggedLoginState = snapshot.Login;
         }
 
@@ -880,8 +880,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     // condition, not a crash: the launcher logs it and behaves as if this were a first start.
     private LauncherSettings LoadSettings()
     {
-        try { return _s.Settings.Load(); }
-        catch (Exception e) { _s.Log.Warn("launcher.json couldn't be read; treating this as a first start", e); return new LauncherSettings(null, null, null); }
+        try { return _services.Settings.Load(); }
+        catch (Exception e) { _services.Log.Warn("launcher.json couldn't be read; treating this as a first start", e); return new LauncherSettings(null, null, null); }
     }
 
     private void SaveSettings(LauncherSettings settings)
@@ -889,14 +889,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // The in-memory settings change even when saving fails, so this session acts on the new
         // values.
         _settings = settings;
-        try { _s.Settings.Save(settings); }
-        catch (Exception e) { _s.Log.Warn("launcher.json couldn't be saved", e); }
+        try { _services.Settings.Save(settings); }
+        catch (Exception e) { _services.Log.Warn("launcher.json couldn't be saved", e); }
     }
 
     private string? ReadInstalledVersion(string dir)
     {
-        try { return _s.Updates.InstalledVersion(dir); }
-        catch (Exception e) { _s.Log.Warn("installed.json couldn't be read", e); return null; }
+        try { return _services.Updates.InstalledVersion(dir); }
+        catch (Exception e) { _services.Log.Warn("installed.json couldn't be read", e); return null; }
     }
 
     public void Dispose()
@@ -908,7 +908,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // shutdown in the middle of an install or a repair reads as that rather than a crash.
         if (!_lifetime.IsCancellationRequested)
         {
-            _s.Log.Info($"Launcher closing ({State})");
+            _services.Log.Info($"Launcher closing ({State})");
             _lifetime.Cancel();
         }
     }

@@ -59,7 +59,7 @@ public static partial class NewsMarkup
 
             // Problems inside the paragraph are reported from its first line, plus the newlines
             // before the fault.
-            blocks.Add(new NewsParagraph(Inlines(string.Join('\n', paragraph.Select(by => by.Text)), paragraph[0].Line, problems)));
+            blocks.Add(new NewsParagraph(Inlines(string.Join('\n', paragraph.Select(entry => entry.Text)), paragraph[0].Line, problems)));
             paragraph.Clear();
         }
 

@@ -183,10 +183,10 @@ public sealed class UpdateService : IUpdateService
             tracker.GrowTotal(stillNeeded.Sum(b => b.PackedSize));
         }
 
-        var ToDownload = stillNeeded.Count == 0
+        var toDownload = stillNeeded.Count == 0
             ? plan.ToDownload : [.. plan.ToDownload, .. stillNeeded];
 
-        await _downloader.StageAllAsync(staging, ToDownload, tracker, ct).ConfigureAwait(false);
+        await _downloader.StageAllAsync(staging, toDownload, tracker, ct).ConfigureAwait(false);
         await FileAssembler.AssembleAllAsync(staging, plan.ToAssemble, _product, ct).ConfigureAwait(false);
 
         // The game is only waited for after everything is downloaded and assembled, so it stays
