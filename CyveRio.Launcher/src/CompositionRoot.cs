@@ -27,7 +27,7 @@ internal static class CompositionRoot
         {
             LauncherConfig config = LoadConfig();
             Version version = LauncherVersion();
-            System.Net.Http.HttpClient http = LauncherHttp.Create();
+            HttpClient http = LauncherHttp.Create();
             LauncherSettingsStore store = new();
 
             // The settings copy runs before the view model exists, so the first read already sees

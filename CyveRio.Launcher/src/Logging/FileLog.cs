@@ -5,7 +5,7 @@ using CyveRio.Launcher.Services;
 namespace CyveRio.Launcher.Logging;
 
 /// <summary>
-/// The launcher's diagnostic log (ROADMAP_SELF_UPDATING_LAUNCHER §9.3): one file per day under the
+/// The launcher's diagnostic log: one file per day under the
 /// data directory, pruned after a week, each line timestamped and carrying (for an error) the
 /// exception's full text. The user's home directory is scrubbed from the text before it is
 /// written, so a log shared in a bug report reveals nothing personal.

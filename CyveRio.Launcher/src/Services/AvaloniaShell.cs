@@ -34,7 +34,7 @@ public sealed class AvaloniaShell(Window window, string productName,
         });
         var local = picked.Count > 0 ? picked[0].TryGetLocalPath() : null;
         // A pick with no local path, such as a non-file location, counts as no choice.
-        return local is null ? null : InstallFolders.Resolve(local, "CyveRio");
+        return local is null ? null : InstallFolders.Resolve(local, Product.FolderName);
     }
 
     public void OpenUrl(Uri url)

@@ -124,7 +124,7 @@ public sealed partial class NewsPictureCache
         var path = PathOf(id);
         // The GUID keeps two writers of the same id from sharing a temp file; FileMode.CreateNew
         // fails rather than overwrite one.
-        var temp = System.IO.Path.Combine(Directory, $"{id}.{Guid.NewGuid():N}{TempSuffix}");
+        var temp = Path.Combine(Directory, $"{id}.{Guid.NewGuid():N}{TempSuffix}");
         try
         {
             // The quota counts what is on disk, not what was fetched in this run.
@@ -201,7 +201,7 @@ public sealed partial class NewsPictureCache
     /// <summary>
     /// Call only with an id that matched IdPattern, so the path stays inside the folder.
     /// </summary>
-    private string PathOf(string id) => System.IO.Path.Combine(Directory, id);
+    private string PathOf(string id) => Path.Combine(Directory, id);
 
     /// <summary>
     /// Whether the folder is one of the launcher's own — not a link, and not a file standing

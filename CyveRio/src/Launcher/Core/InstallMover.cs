@@ -19,7 +19,7 @@ public sealed class InstallMover : IInstallMover
     }
 
     public InstallMover()
-        : this("CyveRio") { }
+        : this(ProductNames.DisplayName) { }
 
     /// <summary>
     /// Runs on the thread pool, so the synchronous file calls inside never block the caller's

@@ -45,7 +45,7 @@ public static class LauncherConfigLoader
         // throws.
         var productName = JsonFields.OptionalString(root, "productName") is { Length: > 0 } n
             ? JsonFields.Text(n, "productName", maxLength: 64, allowEmpty: false)
-            : "CyveRio";
+            : ProductNames.DisplayName;
         var keys = new List<string>();
         foreach (var key in JsonFields.RequiredArray(root, "publicKeys").EnumerateArray())
         {

@@ -38,8 +38,8 @@ public static class LauncherHttp
     /// </remarks>
     private static string LauncherVersionText()
     {
-        var assembly = System.Reflection.Assembly.GetEntryAssembly() ?? typeof(LauncherHttp).Assembly;
-        var text = assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        var assembly = Assembly.GetEntryAssembly() ?? typeof(LauncherHttp).Assembly;
+        var text = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                    ?? assembly.GetName().Version?.ToString() ?? "0";
         // For example, "1.4.0+abc" becomes "1.4.0".
         var build = text.IndexOf('+');
